@@ -1,0 +1,14 @@
+namespace AppUpdater.HttpDownloader
+{
+    /// <summary>
+    /// Download-level events, separate from the per-task handlers, with their own argument types.
+    /// </summary>
+    public delegate void DownloadProgressEventHandler(object sender, DownloadProgressEventArgs e);
+    public delegate void DownloadStartedEventHandler(object sender, DownloadStartedEventArgs e);
+    public delegate void DownloadCompletedEventHandler(object sender, DownloadItemEventArgs e);
+    /// <summary>
+    /// Raised when pending downloads are detected.
+    /// </summary>
+    public delegate void PendingDownloadsDetectedEventHandler(object sender, PendingDownloadsDetectedEventArgs e);
+    public delegate void DownloadErrorEventHandler(object sender, DownloadItemErrorEventArgs e);
+}
