@@ -330,11 +330,12 @@ namespace WordSearchGenerator
             // generated in that case.
             if (invalidForm) return null;
 
-            // Everything except ASCII letters and spaces is removed before splitting.
-            // RemoveEmptyEntries keeps runs of spaces from producing empty words.
-            Regex re = new Regex(@"[^A-Za-z ]");
+            // Everything except ASCII letters, spaces and line breaks is removed before splitting,
+            // so words on separate lines stay separate. RemoveEmptyEntries keeps runs of spaces
+            // and blank lines from producing empty words.
+            Regex re = new Regex(@"[^A-Za-z \r\n]");
             string cleanString = re.Replace(tbWordsToPlace.Text, "");
-            p.Words = cleanString.Split(" ,".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+            p.Words = cleanString.Split(" ,\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
 
             p.Directions = GetCheckBoxBitField();

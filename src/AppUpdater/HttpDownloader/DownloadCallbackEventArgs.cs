@@ -11,4 +11,10 @@ namespace AppUpdater.HttpDownloader
     /// </summary>
     public delegate void PendingDownloadsDetectedEventHandler(object sender, PendingDownloadsDetectedEventArgs e);
     public delegate void DownloadErrorEventHandler(object sender, DownloadItemErrorEventArgs e);
+
+    public class DownloadProgressEventArgs : System.EventArgs { }
+    public class DownloadStartedEventArgs : System.EventArgs { }
+    public class DownloadItemEventArgs : System.EventArgs { }
+    public class PendingDownloadsDetectedEventArgs : System.EventArgs { }
+    public class DownloadItemErrorEventArgs : System.EventArgs { }
 }
