@@ -271,16 +271,17 @@ namespace AppUpdater.HttpDownloader
                     }
                     response.Close();
                     _task.DownloadedImage = targetFilePath;
+                    _task.State = DownloadTaskState.Completed;
                 }
                 catch (Exception exc1)
                 {
                     if (!(exc1 is ThreadAbortException))
                     {
                         Exception = exc1;
+                        _task.State = DownloadTaskState.DownloadError;
                     }
                 }
                 IsComplete = true;
-                _task.State = DownloadTaskState.Completed;
             }
         }
         #endregion
