@@ -178,7 +178,11 @@ namespace AppUpdater
                     System.IO.Directory.Delete(task.LocalTempDownloadLocation);
 
                     System.Diagnostics.Process.Start(Location, "/rmfile:" + this._CurrentExeName);
-                    System.Windows.Application.Current.Shutdown();
+                    Status.Success = true;
+                    Status.Message = String.Format("Updated {0}.", Location);
+                    // A host that is not a WPF application has no Current; it reads the status and exits itself.
+                    if (System.Windows.Application.Current != null)
+                        System.Windows.Application.Current.Shutdown();
                 }
                 else
                 {
@@ -447,9 +451,9 @@ namespace AppUpdater
 			{
 				string s = null;
 				WebRequest req = WebRequest.Create(URI);
-				WebResponse resp = req.GetResponse();
-				System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream());
-				s = sr.ReadToEnd().Trim();
+				using (WebResponse resp = req.GetResponse())
+				using (System.IO.StreamReader sr = new System.IO.StreamReader(resp.GetResponseStream()))
+					s = sr.ReadToEnd().Trim();
 				return s;
 			}
 			catch (WebException e1)

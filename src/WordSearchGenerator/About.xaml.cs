@@ -78,6 +78,7 @@ namespace WordSearchGenerator
             }
             else
             {   // Found .Net 3.5 installed (whether of not actually installed)
+                dotNetVersionKey.Close();
                 // Show the normal about box
                 textBlockPrereq.Visibility = Visibility.Collapsed;
                 textBlockEnjoy.Visibility = Visibility.Visible;

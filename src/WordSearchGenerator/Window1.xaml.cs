@@ -17,7 +17,7 @@ namespace WordSearchGenerator
 {
     public partial class Window1 : Window
     {
-        private string _MyManifestUrl = "http://updates.example/AppUpdates/WordSearchGenerator/SimpleUpdaterManifest.xml";
+        private string _MyManifestUrl = "https://updates.example/AppUpdates/WordSearchGenerator/SimpleUpdaterManifest.xml";
         SimpleAppUpdater _Updater;
 
         static string AppRegyPath = @"Software\Sample Publisher\WordSearchGenerator";
@@ -88,6 +88,8 @@ namespace WordSearchGenerator
                 w.Updater = _Updater;
                 w.ShowDialog();
             }
+            else
+                k.Close();
 
         }
 
@@ -208,8 +210,8 @@ namespace WordSearchGenerator
                 AppCuKey.SetValue(rvn_Directions, bitfield);
 
                 // Order must stay Width, Height, Top, Left to match the parsing in
-                // FillFormFromRegistry.
-                string geom = String.Format("{0},{1},{2},{3}",
+                // FillFormFromRegistry, and each part a whole number for its Int32.Parse.
+                string geom = String.Format("{0:F0},{1:F0},{2:F0},{3:F0}",
                                                     this.Width, this.Height, this.Top, this.Left);
                 AppCuKey.SetValue(rvn_WindowGeometry, geom);
 
@@ -330,10 +332,10 @@ namespace WordSearchGenerator
             // generated in that case.
             if (invalidForm) return null;
 
-            // Everything except ASCII letters, spaces and line breaks is removed before splitting,
-            // so words on separate lines stay separate. RemoveEmptyEntries keeps runs of spaces
-            // and blank lines from producing empty words.
-            Regex re = new Regex(@"[^A-Za-z \r\n]");
+            // Everything except ASCII letters, spaces, commas and line breaks is removed before
+            // splitting, so words separated by commas or lines stay separate. RemoveEmptyEntries
+            // keeps runs of separators and blank lines from producing empty words.
+            Regex re = new Regex(@"[^A-Za-z ,\r\n]");
             string cleanString = re.Replace(tbWordsToPlace.Text, "");
             p.Words = cleanString.Split(" ,\r\n".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 

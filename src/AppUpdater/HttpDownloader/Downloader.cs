@@ -21,6 +21,7 @@ namespace AppUpdater.HttpDownloader
         /// </summary>
         public void Download(DownloadTask task, TimeSpan maxWaitTime)
         {
+            _Exception = null;
             try
             {
                 OnDownloadStarted(new TaskEventArgs(task));
@@ -231,12 +232,13 @@ namespace AppUpdater.HttpDownloader
             {
                 long totalDownloadSize = 0;
                 long bytesDownloaded = 0;
+                WebResponse response = null;
                 try
                 {
                     string remoteFilePath = _task.DownloadItem.RemoteUrl;
 
                     WebRequest request = WebRequest.Create(remoteFilePath);
-                    WebResponse response = request.GetResponse();
+                    response = request.GetResponse();
                     totalDownloadSize += response.ContentLength;
 
                     string targetFilePath = Path.Combine(_task.LocalTempDownloadLocation, _task.DownloadItem.FileName);
@@ -275,10 +277,12 @@ namespace AppUpdater.HttpDownloader
                 }
                 catch (Exception exc1)
                 {
+                    // A time-out aborts this thread; that is a failure too, not a cancel.
+                    _task.State = DownloadTaskState.DownloadError;
+                    if (response != null) response.Close();
                     if (!(exc1 is ThreadAbortException))
                     {
                         Exception = exc1;
-                        _task.State = DownloadTaskState.DownloadError;
                     }
                 }
                 IsComplete = true;
