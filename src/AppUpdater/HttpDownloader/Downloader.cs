@@ -300,7 +300,7 @@ namespace AppUpdater.HttpDownloader
         private const int DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_DEFAULT = 750;
         private const int DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX = 1000 * 5;
 
-        private int _downloadBufferSize = 2048;
+        private int _downloadBufferSize = DOWNLOAD_BUFFER_SIZE_DEFAULT;
         public int DownloadBufferSize
         {
             get
@@ -317,20 +317,20 @@ namespace AppUpdater.HttpDownloader
             }
         }
 
-        private int _downloadProgressMaximumProgress = 750;
+        private int _downloadProgressMaximumFrequency = DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_DEFAULT;
         public int DownloadProgressMaximumFrequency
         {
             get
             {
-                return _downloadProgressMaximumProgress;
+                return _downloadProgressMaximumFrequency;
             }
             set
             {
-                if (value < 0 || value > DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX)
+                if (value < DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MIN || value > DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX)
                 {
                     throw new ArgumentException(string.Format("DownloadProgressMaximumFrequency must be between {0} and {1}", DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MIN, DOWNLOAD_PROGRESS_MAXIMUM_FREQUENCY_MAX));
                 }
-                _downloadProgressMaximumProgress = value;
+                _downloadProgressMaximumFrequency = value;
             }
         }
 
