@@ -293,8 +293,7 @@ namespace AppUpdater
         {
             get
             {
-                string Version = _MyAssembly.GetName().Version.ToString();
-                return Version;
+                return _MyAssembly.GetName().Version.ToString();
             }
         }
 
@@ -370,8 +369,7 @@ namespace AppUpdater
 		{
 			get
 			{
-                string cwd = _MyAssembly.Location;
-				return cwd;
+				return _MyAssembly.Location;
 			}
 		}
 
@@ -570,8 +568,8 @@ namespace AppUpdater
             if (! File.Exists(ImageName))
                 return false;
 
-			byte[] p1 = ComputeMd5Hash(ImageName);
-			if (ByteArrayToString(p1) == ByteArrayToString(hash))
+			byte[] imageHash = ComputeMd5Hash(ImageName);
+			if (ByteArrayToString(imageHash) == ByteArrayToString(hash))
 			{
 				isSame = true;
 			}
