@@ -51,8 +51,7 @@ namespace WordSearchGenerator
             _Updater = new SimpleAppUpdater(_MyManifestUrl);
             _Updater.Startup(App.CommandLineArgs);
 
-            Assembly a = System.Reflection.Assembly.GetExecutingAssembly();
-            _version = a.GetName().Version.ToString();
+            _version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
             this.Title += " v" + _version;
 
             FillFormFromRegistry();
@@ -155,14 +154,14 @@ namespace WordSearchGenerator
                         // Out-of-range sizes are ignored, so a corrupt value cannot make the
                         // window unusably small or huge.
                         if (n >= 100 && n < 2000)
-                            this.Width = (double)n;
+                            this.Width = n;
                     }
                     catch { }
                     try
                     {
                         int n = Int32.Parse(parts[1]);
                         if (n >= 100 && n < 2000)
-                            this.Height = (double)n;
+                            this.Height = n;
                     }
                     catch { }
                     try
@@ -171,14 +170,14 @@ namespace WordSearchGenerator
                         // Position is kept only if it lands on the primary screen, so the window
                         // cannot reopen off-screen.
                         if (n >= 0 && n < System.Windows.SystemParameters.FullPrimaryScreenHeight)
-                            this.Top = (double)n;
+                            this.Top = n;
                     }
                     catch { }
                     try
                     {
                         int n = Int32.Parse(parts[3]);
                         if (n >= 0 && n < System.Windows.SystemParameters.FullPrimaryScreenWidth)
-                            this.Left = (double)n;
+                            this.Left = n;
                     }
                     catch { }
 
@@ -344,8 +343,7 @@ namespace WordSearchGenerator
             p.Title = tbTitle.Text;
 
             // The engine is created on first use and then reused for every puzzle.
-            WordSearchPuzzle puzzle = PuzzleEngine.GenerateOne(p);
-            return puzzle;
+            return PuzzleEngine.GenerateOne(p);
         }
 
         /// <summary>
