@@ -42,29 +42,29 @@ namespace WordSearchGenerator
             currentRow.FontSize = 14;
             currentRow.FontFamily = new System.Windows.Media.FontFamily("Century Gothic");
 
-            Paragraph pP = new Paragraph(new Run("Name ____________________________"));
-            pP.TextAlignment = System.Windows.TextAlignment.Left;
-            TableCell currentCell = new TableCell(pP);
+            Paragraph p = new Paragraph(new Run("Name ____________________________"));
+            p.TextAlignment = System.Windows.TextAlignment.Left;
+            TableCell currentCell = new TableCell(p);
             currentCell.Padding = new Thickness(0.0);
             currentRow.Cells.Add(currentCell);
 
-            pP = new Paragraph(new Run("Date __________________________________"));
-            pP.TextAlignment = System.Windows.TextAlignment.Right;
-            currentCell = new TableCell(pP);
+            p = new Paragraph(new Run("Date __________________________________"));
+            p.TextAlignment = System.Windows.TextAlignment.Right;
+            currentCell = new TableCell(p);
             currentCell.Padding = new Thickness(0.0);
             currentRow.Cells.Add(currentCell);
 
             header.Blocks.Add(letterhead);
 
 
-            pP = new Paragraph();
-            pP.TextAlignment = System.Windows.TextAlignment.Center;
-            pP.FontSize = 24;
-            pP.FontFamily = new System.Windows.Media.FontFamily("Century Gothic");
-            pP.Margin = new Thickness(0.0, 32.0, 0.0, 20.0);
+            p = new Paragraph();
+            p.TextAlignment = System.Windows.TextAlignment.Center;
+            p.FontSize = 24;
+            p.FontFamily = new System.Windows.Media.FontFamily("Century Gothic");
+            p.Margin = new Thickness(0.0, 32.0, 0.0, 20.0);
             Bold b = new Bold(new Run(title));
-            pP.Inlines.Add(b);
-            header.Blocks.Add(pP);
+            p.Inlines.Add(b);
+            header.Blocks.Add(p);
         }
 
 
@@ -76,32 +76,32 @@ namespace WordSearchGenerator
         {
             string timestamp = String.Format("created {0}", System.DateTime.Now.ToString("dddd, MMM d, yyyy"));
 
-            Table letterhead = new Table();
-            letterhead.CellSpacing = 0.0;
+            Table footerTable = new Table();
+            footerTable.CellSpacing = 0.0;
 
-            letterhead.Columns.Add(new TableColumn()); // timestamp
-            letterhead.Columns.Add(new TableColumn()); // url
+            footerTable.Columns.Add(new TableColumn()); // timestamp
+            footerTable.Columns.Add(new TableColumn()); // url
 
-            letterhead.RowGroups.Add(new TableRowGroup());
-            letterhead.RowGroups[0].Rows.Add(new TableRow());
+            footerTable.RowGroups.Add(new TableRowGroup());
+            footerTable.RowGroups[0].Rows.Add(new TableRow());
 
-            TableRow currentRow = letterhead.RowGroups[0].Rows[0];
+            TableRow currentRow = footerTable.RowGroups[0].Rows[0];
             currentRow.FontSize = 12;
             currentRow.FontFamily = new System.Windows.Media.FontFamily("Century Gothic");
 
-            Paragraph pP = new Paragraph(new Run(timestamp));
-            pP.TextAlignment = System.Windows.TextAlignment.Left;
-            TableCell currentCell = new TableCell(pP);
+            Paragraph p = new Paragraph(new Run(timestamp));
+            p.TextAlignment = System.Windows.TextAlignment.Left;
+            TableCell currentCell = new TableCell(p);
             currentCell.Padding = new Thickness(0.0);
             currentRow.Cells.Add(currentCell);
 
-            pP = new Paragraph(new Run(_url));
-            pP.TextAlignment = System.Windows.TextAlignment.Right;
-            currentCell = new TableCell(pP);
+            p = new Paragraph(new Run(_url));
+            p.TextAlignment = System.Windows.TextAlignment.Right;
+            currentCell = new TableCell(p);
             currentCell.Padding = new Thickness(0.0);
             currentRow.Cells.Add(currentCell);
 
-            footer.Blocks.Add(letterhead);
+            footer.Blocks.Add(footerTable);
         }
 
 
@@ -255,9 +255,9 @@ namespace WordSearchGenerator
         /// <summary>
         /// Lays the words out in four columns, filled top to bottom and then left to right.
         /// </summary>
-        internal static void AddWordListForPuzzle(this Section s, WordSearchPuzzle p1)
+        internal static void AddWordListForPuzzle(this Section s, WordSearchPuzzle puzzle)
         {
-            int fontsize = GetFontSize(p1);
+            int fontsize = GetFontSize(puzzle);
 
             Section wlsection = new Section();
             wlsection.Margin = new Thickness(0.0, 32.0, 0.0, 0.0);
@@ -284,12 +284,12 @@ namespace WordSearchGenerator
             wlTable.RowGroups.Add(new TableRowGroup());
 
             // Sorts the puzzle's own Words array in place.
-            Array.Sort(p1.Words);
+            Array.Sort(puzzle.Words);
             // Rows per column, rounded up: 10 words give 3 rows, so the columns hold 3, 3, 3 and
             // 1. With no words the loop never runs, so the zero divisor is never used.
-            int divisor = (p1.Words.Length + 3) / 4;
+            int divisor = (puzzle.Words.Length + 3) / 4;
 
-            for (int i = 0; i < p1.Words.Length; i++)
+            for (int i = 0; i < puzzle.Words.Length; i++)
             {
                 // Rows are created only while filling the first column. Later columns reuse them
                 // through i % divisor.
@@ -303,7 +303,7 @@ namespace WordSearchGenerator
                     wlRow.FontFamily = new System.Windows.Media.FontFamily("Century Gothic");
                 }
 
-                p = new Paragraph(new Run(p1.Words[i]));
+                p = new Paragraph(new Run(puzzle.Words[i]));
                 p.TextAlignment = TextAlignment.Left;
                 p.LineHeight = 22;
                 TableCell wlCell = new TableCell(p);
